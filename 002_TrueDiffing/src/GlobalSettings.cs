@@ -18,7 +18,7 @@ public sealed class GlobalSettings
     public static GlobalSettings Instance { get; private set; } = Load();
     public static event Action? Changed;
 
-    private static readonly string Dir =
+    internal static readonly string Dir =
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "EvdaLinInc", "TrueDiffing");
     private static readonly string FilePath = Path.Combine(Dir, "settings.json");
 

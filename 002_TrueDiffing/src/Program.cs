@@ -172,11 +172,11 @@ internal static class Program
         {
             try
             {
-                // On an in-memory mismatch the exit code becomes v XOR 0x5E. With no license
-                // state, v is returned as is. Otherwise v is XORed with the first four bytes of
-                // the file hash. For v = 0 the result is just the mask.
+                // On an in-memory mismatch the exit code becomes v XOR 0x5E. A genuine licensed
+                // run returns v as is. Otherwise v is XORed with the first four bytes of the file
+                // hash. For v = 0 the result is just the mask.
                 if (!Mem()) return v ^ 0x5E;
-                if (TrueDiffing.Licensing.LicenseManager.Current.State == TrueDiffing.Licensing.LicenseState.None) return v;
+                if (TrueDiffing.Licensing.LicenseManager.Current.State == TrueDiffing.Licensing.LicenseState.Licensed) return v;
                 if (_q != null) return v ^ BitConverter.ToInt32(_q, 0);
             }
             catch { }
@@ -327,7 +327,7 @@ Examples:
         Rt.Eval();
         string mode = opts.GetValueOrDefault("mode", "auto");
         string? output = opts.GetValueOrDefault("output");
-        _ = opts.GetValueOrDefault("report-name", "");
+        string reportName = opts.GetValueOrDefault("report-name", "");
         bool includeUnchanged = opts.ContainsKey("include-unchanged");
         bool includeGraphs = !opts.ContainsKey("no-graphs");
         bool whitespaceInsensitive = opts.ContainsKey("whitespace-insensitive");
@@ -386,7 +386,7 @@ Examples:
         try
         {
             Console.Error.WriteLine("Generating HTML report...");
-            string html = HtmlReport.Build(binaryResult, textResult, Version, DateTime.UtcNow, includeGraphs);
+            string html = HtmlReport.Build(binaryResult, textResult, Version, DateTime.UtcNow, includeGraphs, reportName);
             File.WriteAllText(output, html, System.Text.Encoding.UTF8);
             Console.Error.WriteLine($"Report written to: {output}");
         }
@@ -396,7 +396,7 @@ Examples:
         }
 
         Rt.Eval();
-        // Passes 0 through Map, so success yields 0 only when the license state is None. Otherwise
+        // Passes 0 through Map, so success yields 0 when the license state is Licensed. Otherwise
         // it is a nonzero value derived from the checks.
         return Rt.Map(0);
     }

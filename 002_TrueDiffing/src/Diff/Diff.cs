@@ -9,8 +9,6 @@ namespace TrueDiffing.Diff;
 // ---------------------------------------------------------------------------
 //  文本差異
 // ---------------------------------------------------------------------------
-public enum LineOp { Equal, Added, Removed }
-
 public sealed class LineRow
 {
     public LineOp Op;

@@ -2,8 +2,6 @@ namespace TrueDiffing.Diff;
 
 public readonly record struct GPoint(double X, double Y);
 
-public enum FlowEdgeKind { Blue, Red, Green }
-
 /// <summary>區塊內文的一行顯示列。<see cref="Cells"/> 為字元寬度估值。</summary>
 public sealed class GLine
 {

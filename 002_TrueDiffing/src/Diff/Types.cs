@@ -10,7 +10,7 @@ public enum BlockChange { Unchanged, Modified, Added, Removed }
 public enum FuncChange { Added, Removed, Modified, Unchanged }
 public enum DiffOp { Equal, Add, Remove }
 public enum LineOp { Equal, Add, Remove, Modify }
-public enum InsnMark { Equal, Added, Removed } // per-instruction marker within a block
+public enum InsnMark { Equal, Added, Removed, None } // per-instruction marker within a block
 public enum FlowEdgeKind { Unconditional, True, False, Sequential }
 
 /// Classification for the strings pane: present only in B (Added), only in
