@@ -67,10 +67,10 @@ namespace TrueDiffing
             // Other states get no launch notification.
         }
 
-        private static void Show(Window? owner, string msg, string caption, MessageBoxImage icon)
+        internal static void Show(Window? owner, string msg, string caption, MessageBoxImage icon)
         { if (owner != null) MessageBox.Show(owner, msg, caption, MessageBoxButton.OK, icon); else MessageBox.Show(msg, caption, MessageBoxButton.OK, icon); }
 
-        private static bool Ask(Window? owner, string msg, string caption, MessageBoxImage icon)
+        internal static bool Ask(Window? owner, string msg, string caption, MessageBoxImage icon)
             => (owner != null ? MessageBox.Show(owner, msg, caption, MessageBoxButton.YesNo, icon) : MessageBox.Show(msg, caption, MessageBoxButton.YesNo, icon)) == MessageBoxResult.Yes;
 
         private void OnUnhandled(object sender, DispatcherUnhandledExceptionEventArgs e)

@@ -116,6 +116,9 @@ namespace TrueDiffing
         }
     }
 
+    /// <summary>One coloured piece of a string row; Bold marks a changed part.</summary>
+    public sealed record TextRun(string Text, Brush Brush, bool Bold = false);
+
 }
 
 namespace TrueDiffing
