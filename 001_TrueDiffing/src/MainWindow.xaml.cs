@@ -80,7 +80,7 @@ namespace TrueDiffing
                 _fns = _binary == null ? new() : _binary.Added.Concat(_binary.Removed).Concat(_binary.Modified).Concat(_binary.Unchanged).Select(FnItem.From).ToList();
                 _strs = _binary == null ? new() : _binary.Strings.Items.Select(StrRow.From).ToList();
                 FnSearch.Clear(); StrSearch.Clear();
-                OnFilter(this, null!);
+                Filter();
                 BuildPages();
                 StatusText.Text = "Comparison complete.";
             }
@@ -142,7 +142,9 @@ namespace TrueDiffing
                 CodeViewer.Document = ReportView.BuildFunction(fn.Diff, GlobalSettings.Instance.FontSize);
         }
 
-        private void OnFilter(object sender, TextChangedEventArgs e)
+        private void OnFilter(object sender, TextChangedEventArgs e) => Filter();
+
+        private void Filter()
         {
             FnList.ItemsSource = Matching(_fns, FnSearch.Text, f => f.Name + " " + f.Addr);
             StrList.ItemsSource = Matching(_strs, StrSearch.Text, r => r.Full);
@@ -341,7 +343,7 @@ namespace TrueDiffing
             GraphScroll.Focus();
             _dragFrom = e.GetPosition(GraphScroll);
             _dragOffset = new Point(GraphScroll.HorizontalOffset, GraphScroll.VerticalOffset);
-            GraphScroll.CaptureMouse();
+            GraphCanvas.CaptureMouse();
         }
 
         private void OnGraphDrag(object sender, MouseEventArgs e)
@@ -355,7 +357,7 @@ namespace TrueDiffing
         private void OnGraphDragEnd(object sender, MouseButtonEventArgs e)
         {
             _dragFrom = null;
-            GraphScroll.ReleaseMouseCapture();
+            GraphCanvas.ReleaseMouseCapture();
         }
     }
 }
