@@ -45,7 +45,9 @@ public static class ServerHttp
             return (null, default, o.ValueKind == JsonValueKind.Object && o.TryGetProperty("error", out var e) ? e.GetString() : $"the server answered {(int)rs.StatusCode} without a token.");
         var pl = SignedEnvelope.Verify(tok);
         if (pl == null) return (null, default, "the server's reply failed signature verification.");
-        var p = JsonSerializer.Deserialize<JsonElement>(pl);
+        JsonElement p;
+        try { p = JsonSerializer.Deserialize<JsonElement>(pl); }
+        catch (JsonException) { return (null, default, "the server's reply has an unreadable payload."); }
         // A reply counts only when it answers this very request: same typ, product and nonce.
         foreach (var key in new[] { "typ", "product", "cnonce" })
             if (Text(p, key) != (string?)body[key]) return (null, default, $"the server's reply does not match the request ({key}).");
