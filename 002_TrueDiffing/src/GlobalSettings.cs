@@ -11,13 +11,6 @@ namespace TrueDiffing;
 /// </summary>
 public sealed class GlobalSettings
 {
-    /// <summary>
-    /// Loaded when the class is first touched. A missing or corrupt file gives defaults, never an
-    /// exception.
-    /// </summary>
-    public static GlobalSettings Instance { get; private set; } = Load();
-    public static event Action? Changed;
-
     internal static readonly string Dir =
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "EvdaLinInc", "TrueDiffing");
     private static readonly string FilePath = Path.Combine(Dir, "settings.json");
@@ -28,6 +21,13 @@ public sealed class GlobalSettings
         DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
         Converters = { new JsonStringEnumConverter() }
     };
+
+    /// <summary>
+    /// Loaded when the class is first touched, after the paths above. A missing or corrupt file gives
+    /// defaults, never an exception.
+    /// </summary>
+    public static GlobalSettings Instance { get; private set; } = Load();
+    public static event Action? Changed;
 
     /// <summary>Load settings from disk, or defaults when absent.</summary>
     public static GlobalSettings Load()

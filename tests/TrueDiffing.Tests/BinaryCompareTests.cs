@@ -51,6 +51,39 @@ public class BinaryCompareTests
     }
 
     [Fact]
+    public void StrippedElfObjectIsSweptFromItsCodeSectionAtItsFileOffset()
+    {
+        var r = BinaryDiff.Compare(TestFiles.Data("old-stripped.o"), TestFiles.Data("old-stripped.o"), includeUnchanged: true, null, default);
+
+        Assert.Equal(0x40UL, Assert.Single(r.Unchanged).A!.Rva);    // .text starts at file offset 0x40
+    }
+
+    [Fact]
+    public void Arm64PdataGivesEachFunctionItsRecordedLength()
+    {
+        byte[] one = { 0x20, 0x00, 0x80, 0x52, 0xC0, 0x03, 0x5F, 0xD6 };   // mov w0, #1 / ret
+        byte[] add = { 0x00, 0x00, 0x01, 0x0B, 0xC0, 0x03, 0x5F, 0xD6 };   // add w0, w0, w1 / ret
+        string pe = TestFiles.Pe("arm64.dll", "text", 0xAA64, ("one", one), ("add", add));
+
+        var r = BinaryDiff.Compare(pe, pe, includeUnchanged: true, null, default);
+
+        Assert.Equal(new[] { 8, 8 }, r.Unchanged.Select(d => d.A!.Size));
+    }
+
+    [Fact]
+    public void AChangePastTheShownLinesStillMarksItsBlockModified()
+    {
+        // 44 nops, then mov eax, imm / ret: one block longer than the lines a graph node shows.
+        static byte[] Long(byte imm) => Enumerable.Repeat((byte)0x90, 44).Concat(new byte[] { 0xB8, imm, 0, 0, 0, 0xC3 }).ToArray();
+        var r = BinaryDiff.Compare(TestFiles.Pe("old.dll", "text", ("long", Long(1))), TestFiles.Pe("new.dll", "text", ("long", Long(2))), false, null, default);
+
+        var (a, b) = FlowGraphBuilder.For(Assert.Single(r.Modified));
+
+        Assert.Equal(BlockChange.Modified, Assert.Single(a!.Blocks).Change);
+        Assert.Equal(BlockChange.Modified, Assert.Single(b!.Blocks).Change);
+    }
+
+    [Fact]
     public void LoadAndLooksLikeExecutableTellElfPeAndOtherFilesApart()
     {
         string pe = TestFiles.Pe("one.dll", "text", ("f", Shared));

@@ -279,7 +279,7 @@ public sealed class ElfImage : BinaryImage
     {
         var result = new List<CodeRegion>();
         foreach (var s in _sections)
-            if (s.Type == 1u && (s.Flags & 4) != 0 && s.Size > 0 && s.Addr != 0)   // SHT_PROGBITS, SHF_EXECINSTR
+            if (s.Type == 1u && (s.Flags & 4) != 0 && s.Size > 0 && (s.Addr != 0 || _rel))   // SHT_PROGBITS, SHF_EXECINSTR
             {
                 // The section offset is cast to int without an upper check; anything at or past
                 // the file end is rejected on the next line.
@@ -290,7 +290,7 @@ public sealed class ElfImage : BinaryImage
                 if (len <= 0) continue;
                 var bytes = new byte[len];
                 Array.Copy(_d, start, bytes, 0, len);
-                result.Add(new CodeRegion(s.Addr, bytes));
+                result.Add(new CodeRegion(_rel ? s.Off : s.Addr, bytes));   // ET_REL: the file offset (see AddressOf)
             }
         return result;
     }

@@ -184,15 +184,15 @@ public static class FlowGraphBuilder
         return owners;
     }
 
-    // Does this block contain at least one line carrying the given mark
+    // Does this block contain at least one instruction carrying the given mark
     // (removed, on a block of the original; added, on a block of the patched
-    // image)?
+    // image)? Every instruction counts, also those past the lines the node shows.
     private static bool[] Dirty(FlowGraph g, Dictionary<ulong, InsnMark> marks, InsnMark kind)
     {
         var dirty = new bool[g.Blocks.Count];
         foreach (FlowBlock b in g.Blocks)
-            foreach (GLine l in b.Lines)
-                if (l.Mark == kind) { dirty[b.Id] = true; break; }
+            foreach (var kv in marks)
+                if (kv.Value == kind && kv.Key >= b.Start && kv.Key < b.End) { dirty[b.Id] = true; break; }
         return dirty;
     }
 

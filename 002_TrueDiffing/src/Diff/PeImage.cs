@@ -278,8 +278,8 @@ public sealed class PeImage : BinaryImage
     }
 
     /// <summary>
-    /// Boundary discovery: the <c>.pdata</c> exception directory (RUNTIME_FUNCTION entries, 12 bytes each:
-    /// begin, end, unwind — x64 and ARM64) is authoritative; missing functions (such as x86 code, which has no
+    /// Boundary discovery: the <c>.pdata</c> exception directory (RUNTIME_FUNCTION entries: 12 bytes each,
+    /// begin, end, unwind, on x64; 8 bytes, begin and an unwind word that gives the length, on ARM64) is authoritative; missing functions (such as x86 code, which has no
     /// unwind info) are added from export-table entries and the entry point, each closed at the next known
     /// function, capped at 256 KB.
     /// </summary>
@@ -291,17 +291,18 @@ public sealed class PeImage : BinaryImage
         bool hasPdataArch = Arch is Arch.X64 or Arch.Arm64;
         var (exRva, exSize) = _exceptionDir;
         var starts = new Dictionary<uint, uint>(); // start rva → end rva (exclusive)
-        if (hasPdataArch && exRva != 0 && exSize >= 12)
+        int entry = Arch == Arch.Arm64 ? 8 : 12;
+        if (hasPdataArch && exRva != 0 && exSize >= entry)
         {
             int pdata = RvaToOffset(exRva);
             if (pdata >= 0)
             {
-                int cnt = (int)(exSize / 12);
+                int cnt = (int)(exSize / (uint)entry);
                 for (int i = 0; i < cnt; i++)
                 {
-                    int off = pdata + i * 12;
-                    if (off + 12 > Data.Length) break;
-                    uint begin = U32(off), end = U32(off + 4);
+                    int off = pdata + i * entry;
+                    if (off + entry > Data.Length) break;
+                    uint begin = U32(off), end = entry == 8 ? begin + Arm64Length(U32(off + 4)) : U32(off + 4);
                     if (end <= begin || !IsExecutable(begin)) continue;
                     // Duplicate .pdata begins keep the largest end, so the range covers every
                     // chunk recorded for that start.
@@ -345,6 +346,15 @@ public sealed class PeImage : BinaryImage
             if (len > 0) list.Add(new FuncRange(s, len, thumb, false));
         }
         return list;
+    }
+
+    // ARM64 unwind word: flag 1 or 2 packs the length in bits 2-12, else it is the RVA of an .xdata record
+    // whose first word holds it in bits 0-17; both count 4-byte instructions. An unmapped record gives 0.
+    private uint Arm64Length(uint unwind)
+    {
+        if ((unwind & 3) != 0) return ((unwind >> 2) & 0x7FF) * 4;
+        int x = RvaToOffset(unwind);
+        return x >= 0 && x + 4 <= Data.Length ? (U32(x) & 0x3FFFF) * 4 : 0;
     }
 
     private ulong U64(int off)
