@@ -279,9 +279,9 @@ public sealed class PeImage : BinaryImage
 
     /// <summary>
     /// Boundary discovery: the <c>.pdata</c> exception directory (RUNTIME_FUNCTION entries: 12 bytes each,
-    /// begin, end, unwind, on x64; 8 bytes, begin and an unwind word that gives the length, on ARM64) is authoritative; missing functions (such as x86 code, which has no
-    /// unwind info) are added from export-table entries and the entry point, each closed at the next known
-    /// function, capped at 256 KB.
+    /// begin, end, unwind, on x64; 8 bytes, begin and an unwind word that gives the length, on ARM64) is
+    /// authoritative; missing functions (such as x86 code, which has no unwind info) are added from
+    /// export-table entries and the entry point, each closed at the next known function, capped at 256 KB.
     /// </summary>
     public override List<FuncRange> FunctionRanges(out string? note)
     {
