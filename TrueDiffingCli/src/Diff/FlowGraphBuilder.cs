@@ -284,7 +284,7 @@ public static class FlowGraphBuilder
                 string text = Clip(ins.Text, MaxTextChars);
                 string comment = ins.Comment.Length > 0 ? Clip(ins.Comment, MaxCommentChars) : "";
                 // A line counts as cut when either the text or the comment was clipped.
-                bool cut = text.Length != ins.Text.Length || !(comment.Length == ins.Comment.Length);
+                bool cut = text.Length != ins.Text.Length || comment.Length != ins.Comment.Length;
                 gb.AnyCut |= cut;
                 gb.Lines.Add(new GLine
                 {
@@ -555,50 +555,50 @@ public static class FlowGraphBuilder
         foreach (FlowEdge e in g.Edges)
         {
             if (e.Back) continue;
-            List<int>? chain = chains.TryGetValue(e, out List<int>? c) ? c : null;
+            chains.TryGetValue(e, out List<int>? chain);
             int prev = e.From;
             if (chain != null)
                 foreach (int id in chain) { Connect(nodes, prev, id); prev = id; }
             Connect(nodes, prev, e.To);
         }
 
-        int L = 0;
-        foreach (LNode nd in nodes) L = Math.Max(L, nd.Layer);
-        var layers = new List<int>[L + 1];
-        for (int i = 0; i <= L; i++) layers[i] = new List<int>();
+        int maxLayer = 0;
+        foreach (LNode nd in nodes) maxLayer = Math.Max(maxLayer, nd.Layer);
+        var layers = new List<int>[maxLayer + 1];
+        for (int i = 0; i <= maxLayer; i++) layers[i] = new List<int>();
         for (int i = 0; i < nodes.Count; i++) layers[nodes[i].Layer].Add(i);
 
         // --- 3. ordering: barycenter sweeps ---
-        foreach (List<int> L_ in layers)
+        foreach (List<int> layer in layers)
         {
             // Dummies and blocks share one key space, so a dummy seeds between its edge's
             // endpoints.
-            L_.Sort((x, y) => nodes[x].Key.CompareTo(nodes[y].Key));    // seed: DFS order
-            for (int i = 0; i < L_.Count; i++) nodes[L_[i]].Order = i;
+            layer.Sort((x, y) => nodes[x].Key.CompareTo(nodes[y].Key));    // seed: DFS order
+            for (int i = 0; i < layer.Count; i++) nodes[layer[i]].Order = i;
         }
         for (int pass = 0; pass < 6; pass++)
         {
             // Even passes order each layer by the one above, odd passes by the one below; six
             // passes alternate three times each way.
-            if ((pass & 1) == 0) for (int l = 1; l <= L; l++) Reorder(nodes, layers[l], up: true);
-            else for (int l = L - 1; l >= 0; l--) Reorder(nodes, layers[l], up: false);
+            if ((pass & 1) == 0) for (int l = 1; l <= maxLayer; l++) Reorder(nodes, layers[l], up: true);
+            else for (int l = maxLayer - 1; l >= 0; l--) Reorder(nodes, layers[l], up: false);
         }
 
         // --- 4. placement: iterated improvement ---
-        foreach (List<int> L_ in layers)
+        foreach (List<int> layer in layers)
         {
             double x = 0;
-            foreach (int id in L_) { nodes[id].X = x; x += nodes[id].W + HGap; }
+            foreach (int id in layer) { nodes[id].X = x; x += nodes[id].W + HGap; }
         }
         for (int pass = 0; pass < 8; pass++)
         {
-            if ((pass & 1) == 0) for (int l = 1; l <= L; l++) PlaceX(nodes, layers[l], up: true);
-            else for (int l = L - 1; l >= 0; l--) PlaceX(nodes, layers[l], up: false);
+            if ((pass & 1) == 0) for (int l = 1; l <= maxLayer; l++) PlaceX(nodes, layers[l], up: true);
+            else for (int l = maxLayer - 1; l >= 0; l--) PlaceX(nodes, layers[l], up: false);
         }
-        var layerY = new double[L + 1];
-        var layerH = new double[L + 1];
+        var layerY = new double[maxLayer + 1];
+        var layerH = new double[maxLayer + 1];
         double yy = 0;
-        for (int l = 0; l <= L; l++)
+        for (int l = 0; l <= maxLayer; l++)
         {
             double h = 0;
             foreach (int id in layers[l]) h = Math.Max(h, nodes[id].H);
@@ -705,22 +705,22 @@ public static class FlowGraphBuilder
                 inAnchor[e] = x;
                 continue;
             }
-            List<int>? ch = chains.TryGetValue(e, out List<int>? c) ? c : null;
+            chains.TryGetValue(e, out List<int>? ch);
             // A dummy's X is its left edge, but dummies are zero-width, so this is also the
             // channel column.
             outAnchor[e] = ch is { Count: > 0 } ? nodes[ch[0]].X : b.X + b.W / 2;           // first dummy's column, or the target's centre
             inAnchor[e] = ch is { Count: > 0 } ? nodes[ch[^1]].X : a.X + a.W / 2;           // last dummy's column, or the source's centre
         }
-        var out_x = new Dictionary<FlowEdge, double>();
-        var in_x = new Dictionary<FlowEdge, double>();
+        var outX = new Dictionary<FlowEdge, double>();
+        var inX = new Dictionary<FlowEdge, double>();
         var outs = new Dictionary<int, List<FlowEdge>>();
         var ins = new Dictionary<int, List<FlowEdge>>();
         foreach (FlowEdge e in g.Edges)
         {
-            if (!outs.TryGetValue(e.From, out List<FlowEdge>? OUTS)) outs[e.From] = OUTS = new List<FlowEdge>();
-            OUTS.Add(e);
-            if (!ins.TryGetValue(e.To, out List<FlowEdge>? INS)) ins[e.To] = INS = new List<FlowEdge>();
-            INS.Add(e);
+            if (!outs.TryGetValue(e.From, out List<FlowEdge>? outList)) outs[e.From] = outList = new List<FlowEdge>();
+            outList.Add(e);
+            if (!ins.TryGetValue(e.To, out List<FlowEdge>? inList)) ins[e.To] = inList = new List<FlowEdge>();
+            inList.Add(e);
         }
         foreach (KeyValuePair<int, List<FlowEdge>> kv in outs)
         {
@@ -729,7 +729,7 @@ public static class FlowGraphBuilder
             es.Sort((x, y) => outAnchor[x].CompareTo(outAnchor[y]));
             FlowBlock b = g.Blocks[id];
             for (int i = 0; i < es.Count; i++)
-                out_x[es[i]] = b.X + b.W * (i + 1) / (es.Count + 1);
+                outX[es[i]] = b.X + b.W * (i + 1) / (es.Count + 1);
         }
         foreach (KeyValuePair<int, List<FlowEdge>> kv in ins)
         {
@@ -738,14 +738,14 @@ public static class FlowGraphBuilder
             es.Sort((x, y) => inAnchor[x].CompareTo(inAnchor[y]));
             FlowBlock b = g.Blocks[id];
             for (int i = 0; i < es.Count; i++)
-                in_x[es[i]] = b.X + b.W * (i + 1) / (es.Count + 1);
+                inX[es[i]] = b.X + b.W * (i + 1) / (es.Count + 1);
         }
 
         foreach (FlowEdge e in g.Edges)
         {
             FlowBlock a = g.Blocks[e.From];
             FlowBlock b = g.Blocks[e.To];
-            double ax = out_x[e], ay = a.Y + a.H, bx = in_x[e], by = b.Y;
+            double ax = outX[e], ay = a.Y + a.H, bx = inX[e], by = b.Y;
             // Every route clears the ports with its own straight run, so the
             // port columns stay visible instead of collapsing onto one bend.
             var way = new List<GPoint> { new(ax, ay) };
@@ -782,10 +782,10 @@ public static class FlowGraphBuilder
     // that share neither column nor row, a bend is inserted at the middle row.
     private static List<GPoint> Orthogonalize(List<GPoint> way)
     {
-        var out_ = new List<GPoint> { way[0] };
+        var result = new List<GPoint> { way[0] };
         for (int i = 1; i < way.Count; i++)
         {
-            GPoint a = out_[^1];
+            GPoint a = result[^1];
             GPoint b = way[i];
             bool sameCol = Math.Abs(a.X - b.X) < 0.5;
             bool sameRow = Math.Abs(a.Y - b.Y) < 0.5;
@@ -794,12 +794,12 @@ public static class FlowGraphBuilder
                 // The bend row is halfway between the two points, giving a horizontal jog in the
                 // gap.
                 double mid = (a.Y + b.Y) / 2;
-                out_.Add(new(a.X, mid));
-                out_.Add(new(b.X, mid));
+                result.Add(new(a.X, mid));
+                result.Add(new(b.X, mid));
             }
-            out_.Add(b);
+            result.Add(b);
         }
-        return out_;
+        return result;
     }
 
     private static List<GPoint> Dedupe(List<GPoint> pts)
