@@ -40,7 +40,7 @@ public sealed class FuncInfo
     public string MnemonicSig = ""; // 僅助記符的簽名
     public int InsnCount => Insns.Count;
     public string RvaHex => "0x" + Rva.ToString("x");
-    public string OpcodeHex => TrueDiffing.Diff.Insn.BytesToHex(Bytes);
+    public string OpcodeHex => Insn.BytesToHex(Bytes);
 }
 
 public sealed class InsnRow
@@ -119,7 +119,7 @@ public static class StringDiff
         // hash set iteration.
         res.Items.Sort((x, y) =>
         {
-            int c = cs(x.Change).CompareTo(cs(y.Change));
+            int c = ChangeRank(x.Change).CompareTo(ChangeRank(y.Change));
             return c != 0 ? c : string.CompareOrdinal(x.Text, y.Text);
         });
         progress?.Report(new DiffProgress(1.0, "String comparison complete."));
@@ -258,5 +258,5 @@ public static class StringDiff
     }
 
     // modified → removed → added
-    internal static int cs(StringChange c) => c switch { StringChange.Modified => 0, StringChange.Removed => 1, _ => 2 };
+    internal static int ChangeRank(StringChange c) => c switch { StringChange.Modified => 0, StringChange.Removed => 1, _ => 2 };
 }
