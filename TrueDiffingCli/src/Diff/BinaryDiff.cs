@@ -288,12 +288,12 @@ public static class BinaryDiff
         }
 
         // 3) same address, changed body
-        var rem_a = a.Where(f => !pairedA.Contains(f) && !f.Named).ToList();
-        var rem_b = b.Where(f => !pairedB.Contains(f) && !f.Named).ToList();
+        var remA = a.Where(f => !pairedA.Contains(f) && !f.Named).ToList();
+        var remB = b.Where(f => !pairedB.Contains(f) && !f.Named).ToList();
         var byRvaA = new Dictionary<ulong, FuncInfo>();
         // TryAdd keeps the first function at a given address if two share it.
-        foreach (var f in rem_a) byRvaA.TryAdd(f.Rva, f);
-        foreach (var f in rem_b)
+        foreach (var f in remA) byRvaA.TryAdd(f.Rva, f);
+        foreach (var f in remB)
         {
             if (pairedB.Contains(f)) continue;
             if (byRvaA.TryGetValue(f.Rva, out var fa) && !pairedA.Contains(fa))
@@ -305,8 +305,8 @@ public static class BinaryDiff
 
         // 4) same mnemonic sequence (operands differ). Cheap filter before the full similarity pass.
         var byMnem = new Dictionary<string, Queue<FuncInfo>>();
-        var stillA = rem_a.Where(f => !pairedA.Contains(f)).ToList();
-        var stillB = rem_b.Where(f => !pairedB.Contains(f)).ToList();
+        var stillA = remA.Where(f => !pairedA.Contains(f)).ToList();
+        var stillB = remB.Where(f => !pairedB.Contains(f)).ToList();
         foreach (var f in stillA)
             if (!pairedA.Contains(f) && f.InsnCount >= 4)
                 (byMnem.TryGetValue(f.MnemonicSig, out var q) ? q : byMnem[f.MnemonicSig] = new Queue<FuncInfo>()).Enqueue(f);

@@ -196,8 +196,8 @@ public sealed class ElfImage : BinaryImage
         {
             // A stripped ARM binary has no STT_FUNC symbols; function starts are recovered from the .ARM.exidx
             // unwind index and merged with whatever symbols exist.
-            var pdata = ArmExidxStarts();                 // function starts from the unwind index
-            if (pdata.Count > 0) { ranges = MergeArm(ranges, pdata); if (fromSymbols.Count == 0) note = "ARM binary is stripped; function starts recovered from .ARM.exidx (unwind index), ARM/Thumb mode auto-detected."; }
+            var exidx = ArmExidxStarts();                 // function starts from the unwind index
+            if (exidx.Count > 0) { ranges = MergeArm(ranges, exidx); if (fromSymbols.Count == 0) note = "ARM binary is stripped; function starts recovered from .ARM.exidx (unwind index), ARM/Thumb mode auto-detected."; }
         }
         // Stripped is set only on this path, and only when no symbol table exists at all, so it
         // stays false until FunctionRanges has run.
