@@ -164,10 +164,9 @@ public static class ReportView
     {
         // A modified diff is expected to carry both sides; the header reads addresses from A and
         // B.
-        var f = d.B;
         var hdr = new Paragraph { Margin = new Thickness(0, 10, 0, 2), FontFamily = Mono, FontSize = doc.FontSize };
         hdr.Inlines.Add(new Run(d.Name) { Foreground = Mod, FontWeight = FontWeights.SemiBold });
-        hdr.Inlines.Add(new Run($"   primary {d.A.RvaHex} → secondary {f.RvaHex}   ") { Foreground = Sub, FontSize = doc.FontSize - 1 });
+        hdr.Inlines.Add(new Run($"   primary {d.A.RvaHex} → secondary {d.B.RvaHex}   ") { Foreground = Sub, FontSize = doc.FontSize - 1 });
         hdr.Inlines.Add(new Run($"+{d.AddedInsns}") { Foreground = Add, FontSize = doc.FontSize - 1 });
         hdr.Inlines.Add(new Run("/") { Foreground = Sub, FontSize = doc.FontSize - 1 });
         hdr.Inlines.Add(new Run($"-{d.RemovedInsns} insns") { Foreground = Rem, FontSize = doc.FontSize - 1 });
@@ -235,12 +234,12 @@ public static class ReportView
         foreach (var row in r.Rows)
         {
             // Gap marker where the line numbers of either side skip ahead.
-            int todayOld = row.OldLine != 0 ? row.OldLine : prevOld;
-            int todayNew = row.NewLine != 0 ? row.NewLine : prevNew;
+            int curOld = row.OldLine != 0 ? row.OldLine : prevOld;
+            int curNew = row.NewLine != 0 ? row.NewLine : prevNew;
             // A gap shows when either side's line number jumps by more than one past the last
             // number seen, e.g. old 12 then old 20 means lines 13 to 19 were left out as unchanged
             // context.
-            bool gap = todayOld > prevOld + 1 || todayNew > prevNew + 1;
+            bool gap = curOld > prevOld + 1 || curNew > prevNew + 1;
             // Without this check a first row numbered above 1 would put a marker at the very top,
             // because both counters still start at zero.
             if (gap && (prevOld != 0 || prevNew != 0))
