@@ -253,7 +253,7 @@ public static class FlowGraphBuilder
             // instruction of the shown prefix is dropped; with 500 leaders and MaxBlocks 400,
             // block 399 runs to leader 400.
             int e = b + 1 < ls.Length ? ls[b + 1] : all.Count;
-            var gb = new FlowBlock
+            var block = new FlowBlock
             {
                 Id = b,
                 Start = all[s].Address,
@@ -285,8 +285,8 @@ public static class FlowGraphBuilder
                 string comment = ins.Comment.Length > 0 ? Clip(ins.Comment, MaxCommentChars) : "";
                 // A line counts as cut when either the text or the comment was clipped.
                 bool cut = text.Length != ins.Text.Length || comment.Length != ins.Comment.Length;
-                gb.AnyCut |= cut;
-                gb.Lines.Add(new GLine
+                block.AnyCut |= cut;
+                block.Lines.Add(new GLine
                 {
                     Mark = marks != null && marks.TryGetValue(ins.Address, out InsnMark m) ? m : InsnMark.None,
                     Addr = ins.Address.ToString("x"),
@@ -297,19 +297,19 @@ public static class FlowGraphBuilder
             }
             if (shown < e - s)
             {
-                gb.Clipped = true;
-                gb.HiddenLines = (e - s) - shown;
-                gb.AnyCut = true;
+                block.Clipped = true;
+                block.HiddenLines = (e - s) - shown;
+                block.AnyCut = true;
             }
             // right-align the hex addresses in this block, so the instruction
             // text lines up in one column
             int asz = 0;
-            foreach (GLine l in gb.Lines) asz = Math.Max(asz, l.Addr.Length);
-            foreach (GLine l in gb.Lines)
+            foreach (GLine l in block.Lines) asz = Math.Max(asz, l.Addr.Length);
+            foreach (GLine l in block.Lines)
                 if (l.Addr.Length < asz) l.Addr = l.Addr.PadLeft(asz);
 
-            gb.Tip = tip.ToString().TrimEnd('\n');
-            graph.Blocks.Add(gb);
+            block.Tip = tip.ToString().TrimEnd('\n');
+            graph.Blocks.Add(block);
         }
 
         // Edges - control flow out of each block's terminating instruction.
