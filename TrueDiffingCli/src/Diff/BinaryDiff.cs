@@ -63,8 +63,8 @@ public static class BinaryDiff
         var imports = img.ImportNames();
         // Ranges may come back empty for a stripped binary; that case is handled by the sweep
         // below.
-        var ranges = img.FunctionRanges(out var note2);
-        if (note2 != null) note(note2);
+        var ranges = img.FunctionRanges(out var rangeNote);
+        if (rangeNote != null) note(rangeNote);
 
         using var dis = new Disassembler(img.Arch);
         if (!dis.Supported) note("no disassembler for this architecture; functions are compared by raw bytes only.");
